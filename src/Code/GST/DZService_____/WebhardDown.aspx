@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="WebhardDown.aspx.cs" Inherits="Service.WebhardDown" %>
