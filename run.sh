@@ -2,6 +2,7 @@
 # ./run.sh test   설치, 서비스 시작, 빌드, 테스트 후 종료
 # ./run.sh start  같은 준비 후 사이트를 http://127.0.0.1:8080/ 에 띄워 둔다
 set -e
+PATH=$PATH:/usr/sbin
 cd "$(dirname "$0")"
 W=$PWD/.run
 SITE=$PWD/src/Code/GST/DZService_____
