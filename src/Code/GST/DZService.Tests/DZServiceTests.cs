@@ -32,7 +32,7 @@ namespace Service.Tests
         static string Share(string access)
         {
             string guid = Guid.NewGuid().ToString();
-            Sql("INSERT INTO DZZ_WH_SHARE VALUES ('" + guid + "', '" + guid + "', 'docs/', '공유 " + access + "', '" + access + "')");
+            Sql("INSERT INTO DZZ_WH_SHARE VALUES ('" + guid + "', '" + guid + "', 'docs/', 'R&D 공유 " + access + "', '" + access + "')");
             CloudStorageAccount.DevelopmentStorageAccount.CreateCloudBlobClient().GetContainerReference(guid).CreateIfNotExists();
             return guid;
         }
@@ -88,7 +88,7 @@ namespace Service.Tests
 
             string page = new Browser(guid).Page;
 
-            Assert.Contains("<h2>공유 R</h2>", page);
+            Assert.Contains("<h2>R&amp;D 공유 R</h2>", page);
             Assert.Contains("<a href='/Webhard/" + guid + "/a%20b.txt'>a b.txt</a>", page);
             Assert.DoesNotContain("fileupload", page);
         }
@@ -212,7 +212,7 @@ namespace Service.Tests
             clsParamBuilder param = new clsParamBuilder(clsParamBuilder.BuilderParamType.SP);
             param.Add("@NO_GUID", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, guid);
 
-            Assert.Equal("공유 R", Row(Labor().SelectData("DZZPR_WH_SHARE_EX_SELECT", "DATA", param.Render()), "DATA")["NM_SHARE"]);
+            Assert.Equal("R&D 공유 R", Row(Labor().SelectData("DZZPR_WH_SHARE_EX_SELECT", "DATA", param.Render()), "DATA")["NM_SHARE"]);
         }
 
         [Fact]

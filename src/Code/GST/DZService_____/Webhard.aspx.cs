@@ -98,7 +98,7 @@ namespace Service
                     string nm_share = Convert.ToString(row["NM_SHARE"]);
                     string cd_access = Convert.ToString(row["CD_ACCESS"]);
 
-                    litTitle.Text = nm_share;
+                    litTitle.Text = HttpUtility.HtmlEncode(nm_share);
                     if (cd_access == "A")
                     {
                         pnlUpload.Visible = true;
