@@ -5,7 +5,7 @@ set -e
 PATH=$PATH:/usr/sbin
 cd "$(dirname "$0")"
 W=$PWD/.run
-SITE=$PWD/src/Code/GST/DZService_____
+SITE=$PWD/src/Code/GST/DZService
 mkdir -p "$W"
 pkill -f -- "--datadir=$W/|--location $W/|-p $W|--applications=/:$SITE" && sleep 2 || true
 
