@@ -112,10 +112,10 @@ namespace Service
 
                     IEnumerable<IListBlobItem> fileList = container.ListBlobs(prefix, false, BlobListingDetails.None, null, null);
 
-                    List<IListBlobItem> files = fileList.Where(b => b is CloudBlobDirectory).ToList();
-                    List<IListBlobItem> dirs = fileList.Where(b => b is CloudBlockBlob).ToList();
+                    List<IListBlobItem> dirs = fileList.Where(b => b is CloudBlobDirectory).ToList();
+                    List<IListBlobItem> files = fileList.Where(b => b is CloudBlockBlob).ToList();
 
-                    if(dirs.Count == 0)
+                    if(files.Count == 0)
                     {
                         pnlFiles.Visible = false;
                     }
@@ -124,9 +124,9 @@ namespace Service
                         pnlFiles.Visible = true;
                     }
 
-                    foreach (var dir in dirs)
+                    foreach (var file in files)
                     {
-                        CloudBlockBlob bbfile = (CloudBlockBlob)dir;
+                        CloudBlockBlob bbfile = (CloudBlockBlob)file;
                         bool bView = true;
                         if (cd_access == "A")
                         {
@@ -146,18 +146,18 @@ namespace Service
 
                         if (bView)
                         {
-                            string rename = bbfile.Name;
-                            rename = rename.Substring(rename.LastIndexOf("/") + 1);
+                            string filename = bbfile.Name;
+                            filename = filename.Substring(filename.LastIndexOf("/") + 1);
 
                             html += "<tr>";
                             html += "<td>";
-                            html += "<a href='" + HttpUtility.HtmlAttributeEncode("/Webhard/" + notice_id_guid + "/" + HttpUtility.UrlPathEncode(rename)) + "'>" + HttpUtility.HtmlEncode(rename) + "</a>";
+                            html += "<a href='" + HttpUtility.HtmlAttributeEncode("/Webhard/" + notice_id_guid + "/" + HttpUtility.UrlPathEncode(filename)) + "'>" + HttpUtility.HtmlEncode(filename) + "</a>";
                             html += "</td>";
 
                             if (cd_access == "A")
                             {
                                 html += "<td>";
-                                html += "&nbsp;<a href='#' onclick='fnDelete(\"" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(rename)) + "\")'>삭제</a>";
+                                html += "&nbsp;<a href='#' onclick='fnDelete(\"" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(filename)) + "\")'>삭제</a>";
                                 html += "</td>";
                             }
 
