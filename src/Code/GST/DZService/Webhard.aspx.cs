@@ -81,13 +81,13 @@ namespace Service
 
             if (this.Page.RouteData.Values["guid"] != null)
             {
-                string notice_id_guid = this.Page.RouteData.Values["guid"].ToString();
+                string no_guid = this.Page.RouteData.Values["guid"].ToString();
                 GetCookie();
 
                 DZService dzservice = new DZService();
                 DataSet ds = new DataSet();
                 clsParamBuilder param = new clsParamBuilder(clsParamBuilder.BuilderParamType.SP);
-                param.Add("@NO_GUID", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, notice_id_guid);
+                param.Add("@NO_GUID", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, no_guid);
                 dzservice.SelectData(ref ds, "", "DZZPR_WH_SHARE_EX_SELECT", param.Render());
 
                 if (ds.Tables[0].Rows.Count > 0)
@@ -151,7 +151,7 @@ namespace Service
 
                             html += "<tr>";
                             html += "<td>";
-                            html += "<a href='" + HttpUtility.HtmlAttributeEncode("/Webhard/" + notice_id_guid + "/" + HttpUtility.UrlPathEncode(filename)) + "'>" + HttpUtility.HtmlEncode(filename) + "</a>";
+                            html += "<a href='" + HttpUtility.HtmlAttributeEncode("/Webhard/" + no_guid + "/" + HttpUtility.UrlPathEncode(filename)) + "'>" + HttpUtility.HtmlEncode(filename) + "</a>";
                             html += "</td>";
 
                             if (cd_access == "A")
@@ -176,7 +176,7 @@ namespace Service
             {
                 if (this.Page.RouteData.Values["guid"] != null)
                 {
-                    string notice_id_guid = this.Page.RouteData.Values["guid"].ToString();
+                    string no_guid = this.Page.RouteData.Values["guid"].ToString();
                     GetCookie();
 
                     try
@@ -184,7 +184,7 @@ namespace Service
                         DZService dzservice = new DZService();
                         DataSet ds = new DataSet();
                         clsParamBuilder param = new clsParamBuilder(clsParamBuilder.BuilderParamType.SP);
-                        param.Add("@NO_GUID", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, notice_id_guid);
+                        param.Add("@NO_GUID", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, no_guid);
                         dzservice.SelectData(ref ds, "", "DZZPR_WH_SHARE_EX_SELECT", param.Render());
 
                         if (ds.Tables[0].Rows.Count > 0)
@@ -235,7 +235,7 @@ namespace Service
         {
             if (this.Page.RouteData.Values["guid"] != null)
             {
-                string notice_id_guid = this.Page.RouteData.Values["guid"].ToString();
+                string no_guid = this.Page.RouteData.Values["guid"].ToString();
                 GetCookie();
 
                 try
@@ -243,7 +243,7 @@ namespace Service
                     DZService dzservice = new DZService();
                     DataSet ds = new DataSet();
                     clsParamBuilder param = new clsParamBuilder(clsParamBuilder.BuilderParamType.SP);
-                    param.Add("@NO_GUID", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, notice_id_guid);
+                    param.Add("@NO_GUID", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, no_guid);
                     dzservice.SelectData(ref ds, "", "DZZPR_WH_SHARE_EX_SELECT", param.Render());
 
                     if (ds.Tables[0].Rows.Count > 0)

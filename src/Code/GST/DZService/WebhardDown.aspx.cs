@@ -15,13 +15,13 @@ namespace Service
 
         protected void Page_Load(object sender, EventArgs e)
         {
-            string notice_id_guid = this.Page.RouteData.Values["guid"].ToString();
+            string no_guid = this.Page.RouteData.Values["guid"].ToString();
             string file = this.Page.RouteData.Values["file"].ToString();
 
             DZService dzservice = new DZService();
             DataSet ds = new DataSet();
             clsParamBuilder param = new clsParamBuilder(clsParamBuilder.BuilderParamType.SP);
-            param.Add("@NO_GUID", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, notice_id_guid);
+            param.Add("@NO_GUID", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, no_guid);
             dzservice.SelectData(ref ds, "", "DZZPR_WH_SHARE_EX_SELECT", param.Render());
 
             if (ds.Tables[0].Rows.Count > 0)
